@@ -55,14 +55,6 @@ namespace Cartografo
                 Criar(mapa);
             }
 
-            // The list is rebuilt for the same group so its counts, stars and chips reflect the
-            // new filter.
-            if (refazerLista && lista != null)
-            {
-                refazerLista = false;
-                AbrirLista(grupoDaLista);
-            }
-
             // Counting walks every point, so it runs at most once per Intervalo (0.5 s) unless a
             // filter change forces it.
             if (repintar || Time.time >= proximaContagem)
@@ -71,6 +63,14 @@ namespace Cartografo
                 proximaContagem = Time.time + Intervalo;
                 Contar(mapa);
                 foreach (Botao botao in Botoes) Pintar(botao);
+            }
+
+            // The list is rebuilt for the same group so its counts, stars and chips reflect the
+            // new filter.
+            if (refazerLista && lista != null)
+            {
+                refazerLista = false;
+                AbrirLista(grupoDaLista);
             }
 
             // Fecha a lista quando se clica fora dela (igual ao VC, que fecha o filtro ao clicar no mapa).
@@ -646,8 +646,8 @@ namespace Cartografo
         /// Chips are drawn in this order, and "all types" turns on exactly these classes.
         /// </summary>
         private static readonly (string chave, Classe classe)[] Habitantes = {
-            ("$vc_ui_hostile", Classe.Hostil),
-            ("$vc_ui_neutral", Classe.Neutro),
+            ("$vc_ui_hostile", Classe.Inimigos),
+            ("$vc_ui_neutral", Classe.Neutros),
             ("$vc_ui_empty", Classe.Vazio)
         };
 

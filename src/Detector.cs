@@ -172,9 +172,9 @@ namespace Cartografo
         {
             GameObject foco = jogador.GetHoverObject();
             ZNetView view = foco != null ? foco.GetComponentInParent<ZNetView>() : null;
-            // Only Visao types are reported by the crosshair, and they need no look time or screen
-            // size.
-            if (view == null || !view.IsValid() || !Catalogo.PorObjeto.TryGetValue(view.GetZDO().GetPrefab(), out Tipo tipoOlhado) || tipoOlhado.Gatilho != Gatilho.Visao)
+            // Only Mira types (ores, sap) are reported by the crosshair, and they need no look time
+            // or screen size. Spawners (Visao) are judged by sight in Avaliar.
+            if (view == null || !view.IsValid() || !Catalogo.PorObjeto.TryGetValue(view.GetZDO().GetPrefab(), out Tipo tipoOlhado) || tipoOlhado.Gatilho != Gatilho.Mira)
             {
                 return;
             }

@@ -33,9 +33,9 @@ namespace Cartografo
         }
 
         internal static Image Imagem(string nome, Transform pai, float x, float y, float lado,
-                                     Sprite sprite, Color cor)
+                                     Sprite sprite = null, Color? cor = null)
         {
-            return Imagem(nome, pai, x, y, lado, lado, sprite, cor);
+            return Imagem(nome, pai, x, y, lado, lado, sprite, cor ?? Color.white);
         }
 
         internal static Image Imagem(string nome, Transform pai, float x, float y, float largura,
