@@ -19,17 +19,16 @@ static class Cores
     private static readonly Dictionary<string, Color> PorNome = new();
 
     /// <summary>
-    /// The player's own choice, kept while the setting holds the option on, and given back when
-    /// the setting goes off.
+    /// The option this client holds on, and the player's own choice from before, given back when
+    /// the setting goes off. A new map's option (a new world) is taken afresh.
     /// </summary>
-    private static bool travado;
+    private static Toggle travada;
     private static bool escolhaDoJogador;
 
     internal static void Reiniciar()
     {
         Dadas.Clear();
         PorNome.Clear();
-        travado = false;
     }
 
     // ------------------------------------------------------------------ servidor
@@ -134,19 +133,18 @@ static class Cores
         }
         Toggle opcao = mapa.m_publicPosition;
         bool ligado = Plugin.JogadoresVisiveis.Value;
-        if (ligado != travado)
+        if (ligado && travada != opcao)
         {
-            if (ligado)
-            {
-                escolhaDoJogador = opcao.isOn;
-            }
-            else
-            {
-                opcao.isOn = escolhaDoJogador;
-                opcao.interactable = true;
-            }
-            travado = ligado;
+            escolhaDoJogador = opcao.isOn;
+            travada = opcao;
             // The player markers change colour with the setting.
+            mapa.m_pinUpdateRequired = true;
+        }
+        else if (!ligado && travada != null)
+        {
+            opcao.isOn = escolhaDoJogador;
+            opcao.interactable = true;
+            travada = null;
             mapa.m_pinUpdateRequired = true;
         }
         if (ligado)
