@@ -151,11 +151,16 @@ namespace UnityEngine.EventSystems
             return false;
         }
 
-        // Sibling indices from the root down.
+        // Sibling indices from the root down, after the root's canvas sortingOrder and creation order
+        // (roots have no siblings here: a higher sortingOrder, then a later root, is on top).
         private static List<int> Caminho(Transform t)
         {
             List<int> caminho = new List<int>();
-            for (; t != null; t = t.parent) caminho.Insert(0, t.GetSiblingIndex());
+            Transform raiz = t;
+            for (; t.parent != null; t = t.parent) caminho.Insert(0, t.GetSiblingIndex());
+            Canvas canvas = t.GetComponent<Canvas>();
+            caminho.Insert(0, t.GetInstanceID());
+            caminho.Insert(0, canvas != null ? canvas.sortingOrder : 0);
             return caminho;
         }
 

@@ -4,6 +4,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
+    [RequireComponent(typeof(CanvasRenderer))]
     public abstract class Graphic : UIBehaviour
     {
         // Every Graphic ever made, in creation order; the EventSystem raycasts through it (destroyed ones are pruned).
@@ -15,15 +16,7 @@ namespace UnityEngine.UI
         public virtual Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
 
-        public CanvasRenderer canvasRenderer
-        {
-            get
-            {
-                CanvasRenderer r = GetComponent<CanvasRenderer>();
-                if (r == null) r = gameObject.AddComponent<CanvasRenderer>();
-                return r;
-            }
-        }
+        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
 
         // True when the screen point lies inside this graphic's rect (overlay: world units are pixels).
         internal bool Contem(Vector2 ponto)

@@ -91,6 +91,25 @@ namespace UnityEngine.UI
         }
     }
 
+    // A left click flips isOn; a change of isOn raises onValueChanged.
+    public class Toggle : Selectable, IPointerClickHandler
+    {
+        public class ToggleEvent : UnityEvent<bool> { }
+        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
+        private bool ligado;
+        public bool isOn
+        {
+            get => ligado;
+            set { if (ligado == value) return; ligado = value; onValueChanged.Invoke(value); }
+        }
+
+        public virtual void OnPointerClick(PointerEventData eventData)
+        {
+            if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !IsInteractable()) return;
+            isOn = !isOn;
+        }
+    }
+
     // The handle's anchors follow value and size along the direction.
     public class Scrollbar : Selectable
     {

@@ -121,6 +121,7 @@ namespace UnityEngine
 
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
         {
+            if (forward.sqrMagnitude < 1e-10f) return identity;   // Unity's answer to a zero vector
             Vector3 f = forward.normalized, r = Vector3.Cross(upwards, f).normalized;
             if (r.sqrMagnitude < 1e-10f) r = Vector3.Cross(Vector3.forward, f).normalized;   // looking straight up or down
             Vector3 u = Vector3.Cross(f, r);
