@@ -156,7 +156,6 @@ namespace UnityEngine.EventSystems
         private static List<int> Caminho(Transform t)
         {
             List<int> caminho = new List<int>();
-            Transform raiz = t;
             for (; t.parent != null; t = t.parent) caminho.Insert(0, t.GetSiblingIndex());
             Canvas canvas = t.GetComponent<Canvas>();
             caminho.Insert(0, t.GetInstanceID());

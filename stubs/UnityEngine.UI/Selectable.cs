@@ -80,17 +80,6 @@ namespace UnityEngine.UI
         }
     }
 
-    // Flips isOn on a left click while interactable (the map's "Visible to other players").
-    public class Toggle : Selectable, IPointerClickHandler
-    {
-        public bool isOn { get; set; }
-
-        public virtual void OnPointerClick(PointerEventData eventData)
-        {
-            if (eventData.button == PointerEventData.InputButton.Left && IsActive() && IsInteractable()) isOn = !isOn;
-        }
-    }
-
     // A left click flips isOn; a change of isOn raises onValueChanged.
     public class Toggle : Selectable, IPointerClickHandler
     {
