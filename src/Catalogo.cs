@@ -487,8 +487,8 @@ namespace Cartografo
             if (!tipo.TemClasse)
                 return Classe.Nenhuma;
             // The specific class applies only when PorLocal maps this prefab to this same type.
-            // For example, casa with "SwampHut4" gives Draugr and casa with "SwampHut1" gives
-            // Carbonizado. Casa with "Crypt2", which cripta owns, falls back to casa's
+            // For example, casa with "SwampHut4" gives Inimigos and casa with "SwampHut1" gives
+            // Vazio. Casa with "Crypt2", which cripta owns, falls back to casa's
             // ClassePadrao. A null prefab also falls back.
             return prefabDoLocal != null && PorLocal.TryGetValue(prefabDoLocal, out var dono) && dono == tipo
                 && ClassePorLocal.TryGetValue(prefabDoLocal, out var especifica)
