@@ -10,7 +10,6 @@ namespace UnityEngine
 
         public float fieldOfView = 60f;     // vertical, in degrees
         public float nearClipPlane = 0.3f;
-        public float farClipPlane = 1000f;
 
         public Camera() { Todas.Add(this); }
 
@@ -38,13 +37,5 @@ namespace UnityEngine
             return new Vector3(pixelWidth / 2f + p.x * f / p.z, pixelHeight / 2f + p.y * f / p.z, p.z);
         }
 
-        // The ray through a screen point, starting on the near plane.
-        public Ray ScreenPointToRay(Vector3 pos)
-        {
-            float f = Focal;
-            Vector3 local = new Vector3((pos.x - pixelWidth / 2f) / f, (pos.y - pixelHeight / 2f) / f, 1f);
-            Quaternion rot = transform.rotation;
-            return new Ray(transform.position + rot * (local * nearClipPlane), rot * local);
-        }
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for Unity's Canvas, CanvasRenderer, Font and text enums (UnityEngine namespace): only what Cartografo calls.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum HorizontalWrapMode { Wrap, Overflow }
@@ -10,7 +9,6 @@ namespace UnityEngine
     // A root RectTransform with a Canvas fills the screen (see RectTransform).
     public sealed class Canvas : Behaviour
     {
-        public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
     }
 
@@ -18,7 +16,6 @@ namespace UnityEngine
     {
         private Color cor = Color.white;
         public void SetColor(Color color) => cor = color;
-        public Color GetColor() => cor;
     }
 
     public sealed class Font : Object

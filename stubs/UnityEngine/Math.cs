@@ -1,4 +1,4 @@
-// Stand-in for Unity's math types (Vector2/3/4, Quaternion, Color, Color32, Rect, Bounds, Ray, Mathf): only what Cartografo calls.
+// Stand-in for Unity's math types (Vector2/3/4, Quaternion, Color, Color32, Rect, Bounds, Mathf): only what Cartografo calls.
 using System;
 using System.Globalization;
 
@@ -172,7 +172,6 @@ namespace UnityEngine
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
         public static Color black => new Color(0f, 0f, 0f, 1f);
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
 
         public static Color Lerp(Color a, Color b, float t)
         {
@@ -227,7 +226,6 @@ namespace UnityEngine
 
         public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
         public bool Contains(Vector3 point) => Contains((Vector2)point);
-        public bool Overlaps(Rect other) => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
 
         public static bool operator ==(Rect a, Rect b) => a.m_x == b.m_x && a.m_y == b.m_y && a.m_w == b.m_w && a.m_h == b.m_h;
         public static bool operator !=(Rect a, Rect b) => !(a == b);
@@ -281,21 +279,12 @@ namespace UnityEngine
         public override string ToString() => $"Center: {center}, Extents: {extents}";
     }
 
-    public struct Ray
-    {
-        private Vector3 d;
-        public Vector3 origin { get; set; }
-        public Vector3 direction { get => d; set => d = value.normalized; }
-        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; d = direction.normalized; }
-        public Vector3 GetPoint(float distance) => origin + d * distance;
-    }
 
     public static class Mathf
     {
         public const float PI = (float)Math.PI;
         public const float Infinity = float.PositiveInfinity;
         public const float Deg2Rad = PI / 180f;
-        public const float Rad2Deg = 180f / PI;
 
         public static float Abs(float f) => Math.Abs(f);
         public static int Abs(int i) => Math.Abs(i);

@@ -72,24 +72,12 @@ namespace UnityEngine
             return batidas.Count > 0;
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Primeira(Lancar(origin, direction, maxDistance, layerMask), out hitInfo);
 
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Primeira(Lancar(ray.origin, ray.direction, maxDistance, layerMask), out hitInfo);
 
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Primeira(Lancar(start, end - start, (end - start).magnitude, layerMask), out hitInfo);
 
-        public static bool Linecast(Vector3 start, Vector3 end,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Linecast(start, end, out _, layerMask, queryTriggerInteraction);
 
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Lancar(origin, direction, maxDistance, layerMask).ToArray();
     }
 }

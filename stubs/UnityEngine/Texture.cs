@@ -35,9 +35,6 @@ namespace UnityEngine
 
         public Color32[] GetPixels32() => (Color32[])px.Clone();
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, px, px.Length);
-        public Color[] GetPixels() => Array.ConvertAll(px, c => (Color)c);
-        public void SetPixels(Color[] colors) { for (int i = 0; i < px.Length; i++) px[i] = colors[i]; }
-        public Color GetPixel(int x, int y) => px[Mathf.Clamp(y, 0, h - 1) * w + Mathf.Clamp(x, 0, w - 1)];
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < w && y < h) px[y * w + x] = color; }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 
@@ -135,7 +132,6 @@ namespace UnityEngine
             props = new Dictionary<int, object>(source.props);
         }
 
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         public void SetFloat(int nameID, float value) => props[nameID] = value;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);

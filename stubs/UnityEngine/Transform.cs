@@ -66,8 +66,6 @@ namespace UnityEngine
             Engine.Sincronizar(gameObject);   // the new parent may change activeInHierarchy
         }
 
-        public int childCount => filhos.Count;
-        public Transform GetChild(int index) => filhos[index];
         public IEnumerator GetEnumerator() => filhos.ToArray().GetEnumerator();
 
         // A direct child by name, or a path of names separated by '/'.
@@ -83,7 +81,6 @@ namespace UnityEngine
         }
 
         public int GetSiblingIndex() => pai is null ? 0 : pai.filhos.IndexOf(this);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public void SetSiblingIndex(int index)
