@@ -110,9 +110,8 @@ namespace Testes
         private static List<Dictionary<string, Color>> Tabelas(long par)
         {
             var tabelas = new List<Dictionary<string, Color>>();
-            foreach (var chamada in ZRoutedRpc.instance.m_outbox.Where(c => c.target == par && c.method == Rpc))
+            foreach (ZPackage p in Saidas(par, Rpc))
             {
-                ZPackage p = new ZPackage(chamada.package.GetArray());
                 var tabela = new Dictionary<string, Color>();
                 for (int i = p.ReadInt(); i > 0; i--)
                 {
@@ -123,18 +122,6 @@ namespace Testes
                 tabelas.Add(tabela);
             }
             return tabelas;
-        }
-
-        private static void Clicar(RectTransform r)
-        {
-            var c = new Vector3[4];
-            r.GetWorldCorners(c);
-            Input.mousePosition = (c[0] + c[2]) / 2f;
-            Engine.Frame();
-            Input.SetMouseButton(0, true);
-            Engine.Frame();
-            Input.SetMouseButton(0, false);
-            Engine.Frame();
         }
     }
 }

@@ -214,7 +214,7 @@ namespace Testes
             Assert.Empty(Marcadores.Pontos);
             Assert.True(Logou($"Ponto {idA} removido (objeto destruído)"));
             Assert.True(Logou($"Ponto {idB} removido (base sem cama ou sem conforto 4)"));
-            int[] sumidos = ZRoutedRpc.instance.m_outbox.Where(m => m.target == 77 && m.method == "VC_Removed").Select(m => new ZPackage(m.package.GetArray()).ReadInt()).ToArray();
+            int[] sumidos = Saidas(77, "VC_Removed").Select(p => p.ReadInt()).ToArray();
             Assert.Equal(new[] { idA, idB }, sumidos.OrderBy(i => i));
         }
     }

@@ -17,14 +17,14 @@ namespace Testes
             mundo.Rede.AddPeer(50, "Bjorn");
             mundo.Quadros(6f, 0.5f);
             // O que o anfitrião já via ao entrar chega ao outro como fatia.
-            Assert.Contains(Saida(50, "VC_MapSlice"), p => Tem(p, Pixel(0f, 0f), out _, out _));
+            Assert.Contains(Saidas(50, "VC_MapSlice"), p => Tem(p, Pixel(0f, 0f), out _, out _));
 
             int longe = Pixel(-3000f, 2000f);
             ZRoutedRpc.instance.DeliverFrom(50, "VC_Explored", Rede.Indices(new List<int> { longe }, 0));
             mundo.Olhar(new Vector3(4000f, 0f, 0f), Vector3.forward);
             mundo.Quadros(11f, 0.5f);
             Assert.True(mundo.Mapa.m_explored[longe]);
-            List<int> recebidos = Saida(50, "VC_ExploredAll").SelectMany(Rede.LerIndices).ToList();
+            List<int> recebidos = Saidas(50, "VC_ExploredAll").SelectMany(Rede.LerIndices).ToList();
             Assert.Contains(Pixel(4000f, 0f), recebidos);
         }
 
@@ -49,7 +49,7 @@ namespace Testes
             ola.Write(5);
             ola.Write("Steam_nova");
             ZRoutedRpc.instance.DeliverFrom(60, "VC_Hello", ola);
-            var iniciais = Saida(60, "VC_MapSlice");
+            var iniciais = Saidas(60, "VC_MapSlice");
             Assert.All(iniciais, p => { Tem(p, 0, out bool inicial, out int total); Assert.True(inicial); Assert.Equal(iniciais.Count, total); });
             Assert.Contains(iniciais, p => Tem(p, longe, out _, out _));
             Assert.Contains(iniciais, p => Tem(p, Pixel(0f, 0f), out _, out _));
@@ -64,8 +64,8 @@ namespace Testes
             mundo.Rede.m_isServer = false;
             mundo.Rede.AddPeer(10, "Servidor");
             mundo.Quadros(0.1f);
-            Assert.Single(Saida(10, "VC_Hello"));
-            Assert.Contains(Saida(10, "VC_MapPart"), p => Tem(p, Pixel(0f, 0f), out _, out _));
+            Assert.Single(Saidas(10, "VC_Hello"));
+            Assert.Contains(Saidas(10, "VC_MapPart"), p => Tem(p, Pixel(0f, 0f), out _, out _));
             ZPackage tudo = new ZPackage();
             tudo.Write(true);
             tudo.Write(true);
@@ -91,7 +91,7 @@ namespace Testes
             // O que o próprio jogador explora vai ao servidor; o que veio dele, não.
             mundo.Olhar(new Vector3(4000f, 0f, 0f), Vector3.forward);
             mundo.Quadros(11f, 0.5f);
-            List<int> enviados = Saida(10, "VC_Explored").SelectMany(Rede.LerIndices).ToList();
+            List<int> enviados = Saidas(10, "VC_Explored").SelectMany(Rede.LerIndices).ToList();
             Assert.Contains(Pixel(4000f, 0f), enviados);
             Assert.DoesNotContain(enviados, i => i == a || i == b || i == d || i / PixelsPorFatia == cheia);
         }
@@ -117,8 +117,5 @@ namespace Testes
             int local = pixel - fatia * PixelsPorFatia;
             return local >= 0 && local < PixelsPorFatia && (bits[local >> 3] >> (local & 7) & 1) != 0;
         }
-
-        private static List<ZPackage> Saida(long peer, string metodo) =>
-            ZRoutedRpc.instance.m_outbox.Where(c => c.target == peer && c.method == metodo).Select(c => c.package).ToList();
     }
 }

@@ -41,25 +41,6 @@ namespace Testes
             Engine.Frame();
         }
 
-        private static Vector2 Centro(Transform t)
-        {
-            Vector3[] cantos = new Vector3[4];
-            ((RectTransform)t).GetWorldCorners(cantos);
-            return (cantos[0] + cantos[2]) / 2f;
-        }
-
-        private static void Clicar(Vector2 onde, int botao = 0)
-        {
-            Input.mousePosition = onde;
-            Engine.Frame();
-            Input.SetMouseButton(botao, true);
-            Engine.Frame();
-            Input.SetMouseButton(botao, false);
-            Engine.Frame();
-        }
-
-        private static void Clicar(Transform t, int botao = 0) => Clicar(Centro(t), botao);
-
         // Um objeto ativo do mapa grande, pelo nome.
         private Transform No(string nome) =>
             mundo.Mapa.m_largeRoot.GetComponentsInChildren<Transform>().FirstOrDefault(t => t.name == nome);

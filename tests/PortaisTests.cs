@@ -70,7 +70,7 @@ namespace Testes
                 portais.Add(mundo.Portal(new Vector3(i * 10f, 0f, 2000f), "p" + i));
             }
             mundo.Jogo.ConnectPortals();
-            var velhos = ZRoutedRpc.instance.m_outbox.Where(c => c.target == 7 && c.method == Rpc).Select(c => c.package).ToList();
+            var velhos = Saidas(7, Rpc);
             var pecas = Pecas(7);
             Assert.Equal(new[] { (true, false, 250), (false, true, 1) }, pecas.Select(p => (p.Inicio, p.Fim, p.Portais.Count)));
             Assert.Equal(251, Portais.Lista.Count);
@@ -191,9 +191,8 @@ namespace Testes
         private static List<(bool Inicio, bool Fim, List<Lido> Portais)> Pecas(long par)
         {
             var pecas = new List<(bool, bool, List<Lido>)>();
-            foreach (var chamada in ZRoutedRpc.instance.m_outbox.Where(c => c.target == par && c.method == Rpc))
+            foreach (ZPackage p in Saidas(par, Rpc))
             {
-                ZPackage p = new ZPackage(chamada.package.GetArray());
                 bool inicio = p.ReadBool(), fim = p.ReadBool();
                 var lidos = new List<Lido>();
                 for (int i = p.ReadInt(); i > 0; i--)
@@ -213,13 +212,6 @@ namespace Testes
 
         private static string T(string chave) => Localization.instance.Localize("$vc_portal_" + chave);
 
-        private static Vector2 Centro(RectTransform r)
-        {
-            var c = new Vector3[4];
-            r.GetWorldCorners(c);
-            return (c[0] + c[2]) / 2f;
-        }
-
         // Os textos da lista, de cima para baixo e da esquerda para a direita, como estão desenhados.
         private static List<string> Textos(Transform gaveta) =>
             gaveta.GetComponentsInChildren<Text>().Where(t => t.transform.parent.name is "Conteudo" or "Linha")
@@ -237,22 +229,6 @@ namespace Testes
             float y = Centro(t.rectTransform).y;
             return gaveta.GetComponentsInChildren<RectTransform>().Where(r => r.name == "Linha" && Centro(r).y < y)
                 .OrderByDescending(r => Centro(r).y).First();
-        }
-
-        private static void Apontar(RectTransform r)
-        {
-            Vector2 p = Centro(r);
-            Input.mousePosition = new Vector3(p.x, p.y, 0f);
-            Engine.Frame();
-        }
-
-        private static void Clicar(RectTransform r)
-        {
-            Apontar(r);
-            Input.SetMouseButton(0, true);
-            Engine.Frame();
-            Input.SetMouseButton(0, false);
-            Engine.Frame();
         }
     }
 }

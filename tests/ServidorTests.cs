@@ -171,9 +171,6 @@ namespace Testes
             Enviar(de, "VC_Hello", p);
         }
 
-        private static List<ZPackage> Saidas(long peer, string metodo) =>
-            ZRoutedRpc.instance.m_outbox.Where(c => c.target == peer && c.method == metodo).Select(c => new ZPackage(c.package.GetArray())).ToList();
-
         // Os pontos que a lista mandada ao jogador traz: id → X e exclusão.
         private static Dictionary<int, (bool x, bool excluido)> Tudo(long peer)
         {
