@@ -273,20 +273,14 @@ public class Minimap : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Explore(int x, int y)
-    {
-        int i = y * m_textureSize + x;
-        if (m_explored[i]) return false;
-        m_explored[i] = true;
-        SetFog(x, y);
-        return true;
-    }
+    public bool Explore(int x, int y) => Mark(m_explored, x, y);
 
-    public bool ExploreOthers(int x, int y)
+    // Sets the pixel's bit in `bits` (here or by others); false when it was already set.
+    private bool Mark(BitArray bits, int x, int y)
     {
         int i = y * m_textureSize + x;
-        if (m_exploredOthers[i]) return false;
-        m_exploredOthers[i] = true;
+        if (bits[i]) return false;
+        bits[i] = true;
         SetFog(x, y);
         return true;
     }
@@ -317,7 +311,7 @@ public class Minimap : MonoBehaviour
         }
         for (int i = 0; i < exploredOthers.Length; i++)
         {
-            if (exploredOthers[i]) ExploreOthers(i % m_textureSize, i / m_textureSize);
+            if (exploredOthers[i]) Mark(m_exploredOthers, i % m_textureSize, i / m_textureSize);
         }
     }
 
