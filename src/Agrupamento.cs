@@ -228,7 +228,10 @@ internal static class Agrupamento
 		mexeuNosPinos = true;
 	}
 
-	/// <summary>Devolve o mapa ao jogo: todos os pinos à mostra, com o nome e sem número.</summary>
+	/// <summary>
+	/// Devolve o mapa ao jogo: desfaz só o que o agrupamento fez, e os pinos que o jogo pôs na vista voltam à
+	/// mostra, com o nome e sem número. Os que o jogo tirou da vista não têm marcador e ficam como estão.
+	/// </summary>
 	private static void Restaurar()
     {
         PorPino.Clear();
@@ -237,6 +240,7 @@ internal static class Agrupamento
         mexeuNosPinos = false;
         foreach (Item item in Itens)
         {
+            // The game laid out no marker for a pin off the view or filtered out.
             if (item.Pino.m_uiElement == null) continue;
             // A count of 1 hides the number box.
             Mostrar(item.Pino, true, true);

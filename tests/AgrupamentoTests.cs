@@ -39,6 +39,13 @@ namespace Testes
 
         private static bool Visivel(Minimap.PinData p) => p.m_uiElement != null && p.m_uiElement.gameObject.activeInHierarchy;
 
+        // O lugar de uma posição do mundo na imagem do mapa grande, como o jogo o calcula.
+        private Vector2 Lugar(Vector3 pos)
+        {
+            mundo.Mapa.WorldToMapPoint(pos, out float x, out float y);
+            return mundo.Mapa.MapPointToLocalGuiPos(x, y, mundo.Mapa.m_mapImageLarge);
+        }
+
         private static Vector2 NaTela(Minimap.PinData p) => RectTransformUtility.WorldToScreenPoint(null, p.m_uiElement.position);
 
         // O número (×n) desenhado junto do ícone, ou null.
@@ -93,9 +100,11 @@ namespace Testes
             Assert.Equal(1050f, mundo.Mapa.m_mapOffset.x, 1);
             Assert.Equal(4, Pinos("cripta").Count);
 
-            // Na vista de perto, cada marcador aparece com o seu nome.
+            // Na vista de perto, cada marcador à vista aparece no seu lugar, com o seu nome; o de fora da vista não é desenhado.
             Grande(600f);
             Assert.All(pinos.Take(3), p => Assert.True(Visivel(p) && p.m_NamePinData.PinNameGameObject.activeSelf && Numero(p) == null));
+            Assert.All(pinos.Take(3), p => Assert.Equal(Lugar(p.m_pos), p.m_uiElement.anchoredPosition));
+            Assert.False(Visivel(pinos[3]) || pinos[3].m_NamePinData?.PinNameGameObject.activeInHierarchy == true);
 
             // Sem o detalhe pelo zoom, de longe também aparecem todos.
             Plugin.DetalhePeloZoom.Value = false;

@@ -457,11 +457,8 @@ public class Minimap : MonoBehaviour
                 && (pin.m_ownerID == 0L || m_sharedMapDataFade > 0f);
             if (!show)
             {
-                if (pin.m_uiElement != null)
-                {
-                    pin.m_uiElement.gameObject.SetActive(false);
-                    pin.m_NamePinData.PinNameGameObject.SetActive(false);
-                }
+                // A pin off the view (or filtered out) keeps no marker: one with a UI element is one laid out.
+                DestroyPinMarker(pin);
                 continue;
             }
             if (pin.m_uiElement == null) CreatePinMarker(pin, root, (large ? m_pinSizeLarge : m_pinSizeSmall) * (pin.m_doubleSize ? 2f : 1f));
