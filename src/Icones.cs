@@ -62,7 +62,8 @@ namespace Cartografo
             {
                 return pronto;
             }
-            if (Falharam.Contains(tipo.Id))
+            // A borrowed item icon waits for ObjectDB without recording a failure, as in DeItem.
+            if (Falharam.Contains(tipo.Id) || (tipo.ItemDoIcone != null && ObjectDB.instance == null))
             {
                 return null;
             }

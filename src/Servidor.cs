@@ -995,7 +995,7 @@ internal static class Servidor
         {
             return true;
         }
-        float maximo = tipo.Raio + EsperaParaConferir;
+        float maximo = tipo.Raio + Catalogo.FolgaDosRestos;
         Vector2s zona = ZoneSystem.GetZone(pos);
         Achados.Clear();
         Visitados.Clear();

@@ -246,6 +246,20 @@ namespace Testes
                 Assert.NotEqual(mundo.Mapa.GetSprite(Minimap.PinType.Icon3), pino.m_icon);
             }
             Assert.DoesNotContain(Carga.Concat(ManualLogSource.Lines), l => l.Contains("Ícone não encontrado"));
+
+            // Um tipo que pega o ícone de um item e chega antes do banco de itens fica com o reserva,
+            // e ganha o seu quando o banco acorda (nenhum outro teste pede o ícone deste tipo).
+            Object.Destroy(mundo.Banco);
+            Marcadores.Ponto fader = Achar("chefe_fader", 2000f, -1500f);
+            Assert.Equal(mundo.Mapa.GetSprite(Minimap.PinType.Icon3), fader.Pino.m_icon);
+            GameObject trofeu = mundo.Prefab("TrophyFader", typeof(ItemDrop));
+            trofeu.GetComponent<ItemDrop>().m_itemData.m_shared.m_icons = new[] { Sprite.Create(new Texture2D(32, 32), new Rect(0f, 0f, 32f, 32f), new Vector2(16f, 16f)) };
+            GameObject banco = mundo.Prefab("ObjectDB", typeof(ObjectDB));
+            banco.GetComponent<ObjectDB>().m_items.Add(trofeu);
+            banco.SetActive(true);
+            Plugin.TiposOcultos.Value = "chefe_fader";
+            Plugin.TiposOcultos.Value = "";
+            Assert.NotEqual(mundo.Mapa.GetSprite(Minimap.PinType.Icon3), fader.Pino.m_icon);
         }
 
         [Fact]
