@@ -329,7 +329,7 @@ internal static class Agrupamento
             bool fixo = GruposDaBarra.Fixo(aglomerado.Tipo);
             bool pequena = GruposDaBarra.Pequena(aglomerado.Tipo) && !Marcadores.Destacado(aglomerado.Tipo);
             // A small type takes 36 + 108 = 144 pixels.
-            float lado = 36f + (pequena ? MargemDasPequenas : 0f);
+            float lado = Marcadores.TamanhoNoMapa + (pequena ? MargemDasPequenas : 0f);
             Aglomerado bateu = usado.Dono(Caixas(aglomerado, meio, lado), out bool colide);
             Vector2? desvio = null;
             // Fixed types keep their spot even when they collide, and they still take up their
@@ -368,11 +368,11 @@ internal static class Agrupamento
         if (faixaA != faixaB) return faixaA.CompareTo(faixaB);
 		// Band 0 follows the catalogue order. The other bands put types with fewer pins in total
 		// first, so rare types get placed before common ones.
-		int registrados = faixaA == 0 ? OrdemDoTipo(a.Tipo).CompareTo(OrdemDoTipo(b.Tipo)) : Quantos[a.Tipo].CompareTo(Quantos[b.Tipo]);
-		if (registrados != 0) return registrados;
+		int naFaixa = faixaA == 0 ? OrdemDoTipo(a.Tipo).CompareTo(OrdemDoTipo(b.Tipo)) : Quantos[a.Tipo].CompareTo(Quantos[b.Tipo]);
+		if (naFaixa != 0) return naFaixa;
 		// Types with the same count are ordered by the catalogue.
-		int faixa = OrdemDoTipo(a.Tipo).CompareTo(OrdemDoTipo(b.Tipo));
-		if (faixa != 0) return faixa;
+		int noCatalogo = OrdemDoTipo(a.Tipo).CompareTo(OrdemDoTipo(b.Tipo));
+		if (noCatalogo != 0) return noCatalogo;
 		// Bigger clusters come first. Between equal sizes, the cluster whose oldest pin has the
 		// smallest Ordem wins.
 		int tamanho = b.Itens.Count.CompareTo(a.Itens.Count);
@@ -446,8 +446,7 @@ internal static class Agrupamento
     /// </summary>
     private static void Desenhar(Aglomerado aglomerado, Vector2 lugar)
     {
-		Item alfa = aglomerado.Exibido;
-		Minimap.PinData icone = alfa.Pino;
+		Minimap.PinData icone = aglomerado.Exibido.Pino;
         icone.m_uiElement.anchoredPosition = lugar;
         Minimap.PinNameData caixa = icone.m_NamePinData;
         // The name label moves with the icon.
@@ -456,7 +455,7 @@ internal static class Agrupamento
         if (aglomerado.Tipo == Catalogo.Portal)
         {
             // A portal cluster is dimmed to half only when every portal in it has no pair.
-            Color cor = aglomerado.Itens.All(item => item.SemPar) ? new Color(1f, 1f, 1f, 0.5f) : Color.white;
+            Color cor = aglomerado.Itens.All(item => item.SemPar) ? new Color(1f, 1f, 1f, PinosDePortal.AlfaSemPar) : Color.white;
             icone.m_iconElement.color = cor;
             if (caixa?.PinNameText != null) caixa.PinNameText.color = cor;
             return;
@@ -464,7 +463,7 @@ internal static class Agrupamento
         // The mark needs every item to be a point with ComX, so a portal item turns it off.
         bool acesa = aglomerado.Itens.All(item => item.Ponto != null && item.Ponto.ComX);
         // The cluster is faded to 0.1 only when every item is an excluded point.
-        float tinta = aglomerado.Itens.All(item => item.Ponto != null && item.Ponto.Excluido) ? 0.1f : 1f;
+        float tinta = aglomerado.Itens.All(item => item.Ponto != null && item.Ponto.Excluido) ? Marcadores.AlfaExcluido : 1f;
         icone.m_iconElement.color = new Color(1f, 1f, 1f, tinta);
         if (icone.m_checkedElement != null)
         {
@@ -490,7 +489,7 @@ internal static class Agrupamento
             if (caixaAntiga != null && caixaAntiga.gameObject.activeSelf) caixaAntiga.gameObject.SetActive(false);
             return;
         }
-        Text quadrica;
+        Text texto;
         if (caixaAntiga == null)
         {
             var caixa = new GameObject(NomeDoNumero, typeof(RectTransform));
@@ -505,10 +504,10 @@ internal static class Agrupamento
             var fundo = caixa.AddComponent<Image>();
             fundo.color = FundoDoNumero;
             fundo.raycastTarget = false;
-            quadrica = Interface.Texto(posicao, "", 0f, 0f, 0f, AlturaDoNumero, 13, CorDoNumero, true);
-            quadrica.resizeTextForBestFit = false;
-            quadrica.alignment = TextAnchor.MiddleCenter;
-            RectTransform etiqueta = quadrica.rectTransform;
+            texto = Interface.Texto(posicao, "", 0f, 0f, 0f, AlturaDoNumero, 13, CorDoNumero, true);
+            texto.resizeTextForBestFit = false;
+            texto.alignment = TextAnchor.MiddleCenter;
+            RectTransform etiqueta = texto.rectTransform;
             // The text stretches to fill the box.
             etiqueta.anchorMin = Vector2.zero; etiqueta.anchorMax = Vector2.one; etiqueta.pivot = new Vector2(0.5f, 0.5f);
             etiqueta.anchoredPosition = Vector2.zero; etiqueta.sizeDelta = Vector2.zero;
@@ -516,15 +515,15 @@ internal static class Agrupamento
         }
         else
         {
-            quadrica = caixaAntiga.GetComponentInChildren<Text>(true);
+            texto = caixaAntiga.GetComponentInChildren<Text>(true);
         }
         if (!caixaAntiga.gameObject.activeSelf) caixaAntiga.gameObject.SetActive(true);
         // For example, "×12".
         string corpo = "×" + quantos;
-        if (quadrica != null && quadrica.text != corpo)
+        if (texto != null && texto.text != corpo)
         {
-            quadrica.text = corpo;
-            ((RectTransform)caixaAntiga).sizeDelta = new Vector2(Mathf.Ceil(quadrica.preferredWidth) + 8f, AlturaDoNumero); // A largura cresce com os dígitos do número
+            texto.text = corpo;
+            ((RectTransform)caixaAntiga).sizeDelta = new Vector2(Mathf.Ceil(texto.preferredWidth) + 8f, AlturaDoNumero); // A largura cresce com os dígitos do número
         }
         // Last sibling, so it draws over the icon's other children.
         caixaAntiga.SetAsLastSibling();
