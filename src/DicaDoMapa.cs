@@ -97,10 +97,10 @@ namespace Cartografo
                 // names are listed in the body.
                 texto = quantos > 1
                     ? traducao.Localize("$vc_ui_tip_portals").Replace("{0}", quantos.ToString())
-                    : Eq(aglomerado.Itens[0]);
+                    : NomeDoPortal(aglomerado.Itens[0]);
                 if (quantos > 1)
                 {
-                    linhas.Add(string.Join(", ", aglomerado.Itens.Select(Eq)));
+                    linhas.Add(string.Join(", ", aglomerado.Itens.Select(NomeDoPortal)));
                 }
             }
             else
@@ -134,7 +134,7 @@ namespace Cartografo
         }
 
         // O nome de um portal, ou o nome genérico quando ele não tem um.
-        private static string Eq(Agrupamento.Item item)
+        private static string NomeDoPortal(Agrupamento.Item item)
         {
             if (!string.IsNullOrEmpty(item.Nome))
             {
@@ -165,7 +165,7 @@ namespace Cartografo
             corpo.horizontalOverflow = HorizontalWrapMode.Overflow;
             // The extra 18 is twice Recuo. For example, a 200 px title gives 218, and the result
             // is always kept between 150 and 340.
-            float largura = Mathf.Clamp(Mathf.Ceil(Mathf.Max(titulo.preferredWidth, linhas.Count > 0 ? corpo.preferredWidth : 0f)) + 18f, LarguraMinima, LarguraMaxima);
+            float largura = Mathf.Clamp(Mathf.Ceil(Mathf.Max(titulo.preferredWidth, linhas.Count > 0 ? corpo.preferredWidth : 0f)) + 2 * Recuo, LarguraMinima, LarguraMaxima);
             corpo.horizontalOverflow = HorizontalWrapMode.Wrap;
             float miolo = largura - 2 * Recuo;
             titulo.rectTransform.sizeDelta = new Vector2(miolo, AlturaDoTitulo);
