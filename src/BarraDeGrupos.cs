@@ -104,8 +104,8 @@ namespace Cartografo
         // Largura do mapa, onde o painel da direita começa e se há faixa de dicas embaixo.
         private static (float largura, float comeco, bool dicas) Medir(Minimap mapa)
         {
-            RectTransform mapaxo = (RectTransform)mapa.m_largeRoot.transform;
-            float largura = mapaxo.rect.width;
+            RectTransform raiz = (RectTransform)mapa.m_largeRoot.transform;
+            float largura = raiz.rect.width;
             // This is the fallback when the public-position toggle gives no usable edge: the right
             // panel is assumed 355 px wide.
             float comeco = largura - TamanhoDoPainelDireita;
@@ -113,13 +113,13 @@ namespace Cartografo
             if (mapa.m_publicPosition != null)
             {
                 RectTransform rect = mapa.m_publicPosition.transform.parent as RectTransform;
-                if (rect != null && rect != mapaxo)
+                if (rect != null && rect != raiz)
                 {
                     Vector3[] cantos = new Vector3[4];
                     rect.GetWorldCorners(cantos);
                     // cantos[0] is the bottom-left corner in world space. It is converted to the
                     // map root's local space and measured from its left edge.
-                    float esquerda = mapaxo.InverseTransformPoint(cantos[0]).x - mapaxo.rect.xMin;
+                    float esquerda = raiz.InverseTransformPoint(cantos[0]).x - raiz.rect.xMin;
                     // The edge is used only between a third of the width and the full width. With
                     // width 1920, an edge at 1500 gives comeco 1500, while an edge at 500 (below
                     // 640) keeps the fallback of 1565.
@@ -155,7 +155,7 @@ namespace Cartografo
             barra.anchoredPosition = new Vector2(Esquerda, baixoDaBarra);
             // Height is 80 + 12 = 92. Width is exactly the margins, the gaps, the buttons and the
             // master column.
-            barra.sizeDelta = new Vector2(fixo + larguraDoBotao * quantos, ButaoAltura + Margem * 2f);
+            barra.sizeDelta = new Vector2(fixo + larguraDoBotao * quantos, BotaoAltura + Margem * 2f);
 
             Image faixa = raiz.AddComponent<Image>();
             faixa.color = FundoDaBarra;
@@ -168,8 +168,8 @@ namespace Cartografo
                 x += larguraDoBotao + Espaco;
             }
 
-            RectTransform mestre = Interface.Retangulo("Mestre", barra, x, Margem, MestreLargura, ButaoAltura);
-            float meio = (ButaoAltura - Margem) / 2f;   // (80 - 6) / 2 = 37, com 6px entre as metades
+            RectTransform mestre = Interface.Retangulo("Mestre", barra, x, Margem, MestreLargura, BotaoAltura);
+            float meio = (BotaoAltura - Margem) / 2f;   // (80 - 6) / 2 = 37, com 6px entre as metades
             BotaoDeTexto(mestre, 0f, 0f, MestreLargura, meio, "$vc_ui_all", 14, () =>
                 Marcadores.FiltrarGrupos(GruposDaBarra.Todos, true));
             BotaoDeTexto(mestre, 0f, meio + Margem, MestreLargura, meio, "$vc_ui_none", 14, () =>
@@ -180,7 +180,7 @@ namespace Cartografo
 
         private static Botao CriarBotao(GrupoDaBarra grupo, float x)
         {
-            RectTransform raiz = Interface.Retangulo("Grupo_" + grupo.Id, barra, x, Margem, larguraDoBotao, ButaoAltura);
+            RectTransform raiz = Interface.Retangulo("Grupo_" + grupo.Id, barra, x, Margem, larguraDoBotao, BotaoAltura);
             Botao botao = new Botao { Grupo = grupo, Rect = raiz };
 
             botao.Fundo = raiz.gameObject.AddComponent<Image>();
@@ -214,9 +214,9 @@ namespace Cartografo
             RectTransform alca = Interface.Retangulo("Lista", raiz, larguraDoBotao - AlcaLargura - 3f, Margem / 2f,
                                                      AlcaLargura, 20f);
             Image imagem = alca.gameObject.AddComponent<Image>();
-            Button ligado = alca.gameObject.AddComponent<Button>();
-            Cores(ligado, imagem, FundoDaAlca, Laranja);
-            ligado.onClick.AddListener(() => AbrirOuFechar(grupo));
+            Button botaoDaAlca = alca.gameObject.AddComponent<Button>();
+            Cores(botaoDaAlca, imagem, FundoDaAlca, Laranja);
+            botaoDaAlca.onClick.AddListener(() => AbrirOuFechar(grupo));
             Interface.Imagem("Seta", alca.transform, 7f, 5f, 10f, 10f, Icones.Figura("seta"), Seta);
 
             return botao;
@@ -338,10 +338,10 @@ namespace Cartografo
             List<Tipo> tipos = grupo.Tipos;
             // More than 10 types gives 3 columns, 2 to 10 types give 2, and 0 or 1 type gives 1.
             int colunas = tipos.Count > 10 ? 3 : (tipos.Count > 1 ? 2 : 1);
-            float coluna = colunas == 1 ? ColunaUnicaLargura : ColunaLargura;
+            float larguraDaColuna = colunas == 1 ? ColunaUnicaLargura : ColunaLargura;
             // The width sums the columns, the gaps and 28 px of side padding. For 3 columns that
             // is 28 + 708 + 28 = 764, for 2 it is 514, and for 1 it is 328.
-            float largura = ChipAltura + colunas * coluna + (colunas - 1) * Entre;
+            float largura = 2f * Lateral + colunas * larguraDaColuna + (colunas - 1) * Entre;
 
             GameObject raiz = new GameObject("SharedMap_Lista", typeof(RectTransform));
             lista = (RectTransform)raiz.transform;
@@ -385,7 +385,7 @@ namespace Cartografo
             if (tipos.Any(GruposDaBarra.Pequena)) dica += (dica.Length > 0 ? " " : "") + texto.Localize("$vc_ui_list_hint_small");
             if (dica.Length > 0)
             {
-                Text textoDica = Interface.Texto(lista, dica, Lateral, y, largura - ChipAltura, 20f, 14, Apagado, false);
+                Text textoDica = Interface.Texto(lista, dica, Lateral, y, largura - 2f * Lateral, 20f, 14, Apagado, false);
                 textoDica.resizeTextForBestFit = false;
                 textoDica.horizontalOverflow = HorizontalWrapMode.Wrap;
                 textoDica.verticalOverflow = VerticalWrapMode.Overflow;
@@ -393,7 +393,7 @@ namespace Cartografo
                 // Height is measured after wrapping is enabled, so the block grows to fit the
                 // text.
                 float altura = Mathf.Ceil(textoDica.preferredHeight);
-                textoDica.rectTransform.sizeDelta = new Vector2(largura - ChipAltura, altura);
+                textoDica.rectTransform.sizeDelta = new Vector2(largura - 2f * Lateral, altura);
                 y += altura + 8f;
             }
 
@@ -401,9 +401,9 @@ namespace Cartografo
 
             for (int i = 0; i < tipos.Count; i++)
             {
-                int coluna2 = i % colunas;
+                int coluna = i % colunas;
                 int linha = i / colunas;
-                Linha(mapa, tipos[i], Lateral + coluna2 * (coluna + Entre), y + linha * LinhaAltura, coluna);
+                Linha(mapa, tipos[i], Lateral + coluna * (larguraDaColuna + Entre), y + linha * LinhaAltura, larguraDaColuna);
             }
             // Types fill row by row, and rows = ceil(count / columns). For 7 types in 2 columns
             // that is 4 rows: 4 × 34 + 10 = 146.
@@ -427,13 +427,13 @@ namespace Cartografo
 
             lista.sizeDelta = new Vector2(largura, y);
 
-            Botao mapeado = Botoes.FirstOrDefault(b => b.Grupo == grupo);
+            Botao botaoDoGrupo = Botoes.FirstOrDefault(b => b.Grupo == grupo);
             float mapaLargura = ((RectTransform)mapa.m_largeRoot.transform).rect.width;
             // The list is centred over its group's button, or over the bar's centre if that button
             // is absent. It is then kept 12 px inside the map. Max keeps the range valid when the
             // list is wider than the map. For a bar at x 20, a button at 218 and a width of 514:
             // 20 + 218 + 50 − 257 = 31.
-            float posicao = Mathf.Clamp(barra.anchoredPosition.x + (mapeado != null ? mapeado.Rect.anchoredPosition.x + larguraDoBotao / 2f : barra.sizeDelta.x / 2f) - largura / 2f,
+            float posicao = Mathf.Clamp(barra.anchoredPosition.x + (botaoDoGrupo != null ? botaoDoGrupo.Rect.anchoredPosition.x + larguraDoBotao / 2f : barra.sizeDelta.x / 2f) - largura / 2f,
                                         Margem * 2f, Mathf.Max(Margem * 2f, mapaLargura - Margem * 2f - largura));
             // The list sits 10 px above the bar's top, at 20 + 92 + 10 = 122 without hints.
             lista.anchoredPosition = new Vector2(posicao, baixoDaBarra + barra.sizeDelta.y + 10f);
@@ -472,10 +472,10 @@ namespace Cartografo
                                                  ligado ? Interface.CorDoTexto : TextoDoChipDesligado, false);
                 chipTexto.resizeTextForBestFit = false;
                 // Chip width is the text width plus 11 px on each side.
-                float largura2 = Mathf.Ceil(chipTexto.preferredWidth) + ChipTextoMargem * 2f;
-                chipTexto.rectTransform.sizeDelta = new Vector2(largura2 - ChipTextoMargem * 2f, ChipAltura);
-                chip.sizeDelta = new Vector2(largura2, ChipAltura);
-                x += largura2 + ChipEntre;
+                float larguraDoChip = Mathf.Ceil(chipTexto.preferredWidth) + ChipTextoMargem * 2f;
+                chipTexto.rectTransform.sizeDelta = new Vector2(larguraDoChip - ChipTextoMargem * 2f, ChipAltura);
+                chip.sizeDelta = new Vector2(larguraDoChip, ChipAltura);
+                x += larguraDoChip + ChipEntre;
             }
             // Returns the bottom of the chip row.
             return y + ChipAltura;
@@ -547,8 +547,8 @@ namespace Cartografo
 
             // Tokens starting with "$" are localized. Other labels, such as "×", are shown as
             // given.
-            string chave = token.StartsWith("$") ? Localization.instance.Localize(token) : token;
-            Text texto = Interface.Texto(raiz, chave, 0f, 0f, largura, altura, tamanho, Interface.CorDoTexto);
+            string rotulo = token.StartsWith("$") ? Localization.instance.Localize(token) : token;
+            Text texto = Interface.Texto(raiz, rotulo, 0f, 0f, largura, altura, tamanho, Interface.CorDoTexto);
             texto.alignment = TextAnchor.MiddleCenter;
             // A width of 0 or less means the button sizes to its text plus 12 px on each side.
             if (largura <= 0f)
@@ -654,7 +654,7 @@ namespace Cartografo
         /* Medidas do VC (moveable_menu.py + gui/constants.py): */
         private const float Margem = 6f;                 // distancia_da_barra_e_entre_componentes = 6
         private const float Espaco = 6f;                 // espacamento_entre_itens_da_barra = 6
-        private const float ButaoAltura = 80f;           // altura_dos_botoes_do_menu = 80
+        private const float BotaoAltura = 80f;           // altura_dos_botoes_do_menu = 80
         private const float BotaoLargura = 60f;          // largura dos botões de grupo, aperta em janela estreita
         private const float BotaoLarguraMaxima = 100f;   // o tile do VC, 100px de largura por 80px de altura
         private const float MestreLargura = 64f;         // coluna dos botões Todos/Nenhum
