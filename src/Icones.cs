@@ -14,7 +14,7 @@ namespace Cartografo
         /// pixel of outline on each side.
         /// </summary>
         private const int Lado = 16;     // tamanho em pixels no mapa: 16 × 16
-        private const int Cores = 12;    // cores da paleta de cada ícone
+        private const int CoresDaPaleta = 12;    // cores da paleta de cada ícone
         /// <summary>
         /// This is compared with the reduced alpha times 255, so 110 needs a cell a little over 43%
         /// covered.
@@ -28,7 +28,7 @@ namespace Cartografo
         private const double Janela = 3;            // Lanczos-3
 
         // O portal de madeira: o prefab cujo ícone é tingido.
-        private static readonly int PortalDeMadeira = StringExtensionMethods.GetStableHashCode("portal_wood");
+        private static readonly int PortalDeMadeira = "portal_wood".GetStableHashCode();
 
         private static readonly Color32 Contorno = new Color32(20, 15, 12, 255);   // o contorno é castanho escuro
 
@@ -370,20 +370,20 @@ namespace Cartografo
             // on an unreadable texture. textureRect then picks the sprite's cell out of it.
             Texture origem = sprite.texture;
             Rect recorte = sprite.textureRect;
-            RenderTexture mascara = RenderTexture.GetTemporary(origem.width, origem.height, 0,
+            RenderTexture temporaria = RenderTexture.GetTemporary(origem.width, origem.height, 0,
                 RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
-            Graphics.Blit(origem, mascara);
+            Graphics.Blit(origem, temporaria);
             // ReadPixels reads from RenderTexture.active, so the previous active texture is
             // restored and the temporary one released afterwards.
             RenderTexture anterior = RenderTexture.active;
-            RenderTexture.active = mascara;
+            RenderTexture.active = temporaria;
             largura = Mathf.RoundToInt(recorte.width);
             altura = Mathf.RoundToInt(recorte.height);
             Texture2D legivel = new Texture2D(largura, altura, TextureFormat.RGBA32, false);
             legivel.ReadPixels(new Rect(recorte.x, recorte.y, largura, altura), 0, 0);
             legivel.Apply();
             RenderTexture.active = anterior;
-            RenderTexture.ReleaseTemporary(mascara);
+            RenderTexture.ReleaseTemporary(temporaria);
             Color32[] px = legivel.GetPixels32();
             // The copy is destroyed once its pixels are taken, so repeated calls do not pile up
             // textures.
@@ -447,7 +447,7 @@ namespace Cartografo
             }
             // Only lit cells feed the palette, so the transparent black cells never take a palette
             // slot.
-            Vector3[] paleta = Paleta(acesos.Select(i => cor[i]).ToList(), Cores);
+            Vector3[] paleta = Paleta(acesos.Select(i => cor[i]).ToList(), CoresDaPaleta);
             int deslocX = (Lado - nw) / 2, deslocY = (Lado - nh) / 2;
             foreach (int i in acesos)
             {
@@ -583,13 +583,13 @@ namespace Cartografo
         // com o fator de redução; os pesos de cada saída são normalizados para somar 1.
         private static int[] Pesos(int entrada, int saida, out int[] inicio, out int[] quantos, out int lado)
         {
-            // Example, reducing 48 to 16: eixo 3, support 3, reach 9, lado 19. Output 0 is centred
+            // Example, reducing 48 to 16: fator 3, support 3, reach 9, lado 19. Output 0 is centred
             // at 1.5 and uses inputs 0..10, cut off at the left edge.
-            double eixo = entrada / (double)saida;
+            double fator = entrada / (double)saida;
             // When enlarging, the support stays at 1, so the plain three-lobe kernel is used.
-            double suporte = Math.Max(eixo, 1.0);
+            double suporte = Math.Max(fator, 1.0);
             double alcance = Janela * suporte;
-            double distancia = 1.0 / suporte;
+            double escala = 1.0 / suporte;
             lado = (int)Math.Ceiling(alcance) * 2 + 1;
             int[] linhas = new int[saida * lado];   // o peso de cada pixel do suporte da linha (0 no resto)
             double[] temp = new double[lado];
@@ -597,7 +597,7 @@ namespace Cartografo
             quantos = new int[saida];               // quantos pixels do suporte da linha são de verdade
             for (int i = 0; i < saida; i++)
             {
-                double centro = (i + 0.5) * eixo;
+                double centro = (i + 0.5) * fator;
                 // The cast truncates toward zero. Max and Min clip the window to the image, so
                 // outputs near a border get fewer taps.
                 int de = Math.Max(0, (int)(centro - alcance + 0.5));
@@ -605,7 +605,7 @@ namespace Cartografo
                 double soma = 0;
                 for (int k = 0; k < ate - de; k++)
                 {
-                    temp[k] = Lanczos((k + de - centro + 0.5) * distancia);
+                    temp[k] = Lanczos((k + de - centro + 0.5) * escala);
                     soma += temp[k];
                 }
                 for (int k = 0; k < ate - de; k++)
@@ -627,10 +627,10 @@ namespace Cartografo
             {
                 return 0;
             }
-            return Seno(x) * Seno(x / Janela);
+            return SenoCardinal(x) * SenoCardinal(x / Janela);
         }
 
-        private static double Seno(double x)
+        private static double SenoCardinal(double x)
         {
             // sin(πx)/(πx) is taken as 1 at zero, where the division is undefined.
             if (x == 0)
@@ -745,40 +745,40 @@ namespace Cartografo
         {
             // One pixel of margin on each side lets the outline fit around icons that touch the
             // 16×16 edge.
-            const int AreaTotal = Lado + 2;
-            Color32[] px = new Color32[AreaTotal * AreaTotal];
+            const int LadoComContorno = Lado + 2;
+            Color32[] px = new Color32[LadoComContorno * LadoComContorno];
             for (int y = 0; y < Lado; y++)
             {
                 for (int x = 0; x < Lado; x++)
                 {
-                    px[(y + 1) * AreaTotal + x + 1] = icone16[y * Lado + x];
+                    px[(y + 1) * LadoComContorno + x + 1] = icone16[y * Lado + x];
                 }
             }
             // Neighbours are tested in px, not in the copy, so the outline stays one pixel thick
             // and never grows from itself.
             Color32[] comOContorno = (Color32[])px.Clone();
-            for (int y = 0; y < AreaTotal; y++)
+            for (int y = 0; y < LadoComContorno; y++)
             {
-                for (int x = 0; x < AreaTotal; x++)
+                for (int x = 0; x < LadoComContorno; x++)
                 {
-                    if (px[y * AreaTotal + x].a > 0)
+                    if (px[y * LadoComContorno + x].a > 0)
                     {
                         continue;
                     }
                     // Only the four side neighbours count, so a pixel touching the icon only
                     // diagonally gets no outline.
                     bool tocaUmPixel =
-                        (x > 0 && px[y * AreaTotal + x - 1].a > 0) ||
-                        (x < AreaTotal - 1 && px[y * AreaTotal + x + 1].a > 0) ||
-                        (y > 0 && px[(y - 1) * AreaTotal + x].a > 0) ||
-                        (y < AreaTotal - 1 && px[(y + 1) * AreaTotal + x].a > 0);
+                        (x > 0 && px[y * LadoComContorno + x - 1].a > 0) ||
+                        (x < LadoComContorno - 1 && px[y * LadoComContorno + x + 1].a > 0) ||
+                        (y > 0 && px[(y - 1) * LadoComContorno + x].a > 0) ||
+                        (y < LadoComContorno - 1 && px[(y + 1) * LadoComContorno + x].a > 0);
                     if (tocaUmPixel)
                     {
-                        comOContorno[y * AreaTotal + x] = Contorno;
+                        comOContorno[y * LadoComContorno + x] = Contorno;
                     }
                 }
             }
-            Texture2D textura = new Texture2D(AreaTotal, AreaTotal, TextureFormat.RGBA32, false);
+            Texture2D textura = new Texture2D(LadoComContorno, LadoComContorno, TextureFormat.RGBA32, false);
             textura.SetPixels32(comOContorno);
             textura.Apply();
             return textura;
