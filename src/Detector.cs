@@ -108,9 +108,8 @@ namespace Cartografo
                 {
                     continue;
                 }
-                Location esteLocal = local;
                 // Standing inside the location counts as entering it and reports it straight away.
-                Avaliar(local.GetInstanceID(), tipoDoLocal, local.transform.position, local.transform, local.IsInside(aqui, 0f), camera, () => Visao.DeLocal(esteLocal));
+                Avaliar(local.GetInstanceID(), tipoDoLocal, local.transform.position, local.transform, local.IsInside(aqui, 0f), camera, () => Visao.DeLocal(local));
             }
 
             foreach ((ZNetView view, Tipo tipo) in Spawns)
@@ -209,7 +208,7 @@ namespace Cartografo
             }
             // The search starts at 25 m. Because the test uses <=, something at exactly 25 m still
             // counts, and on a tie the later view in the list wins.
-            float menor = 25f;
+            float menor = Catalogo.DistanciaDoCerebro;
             foreach ((ZNetView view, int prefab) in RestosCarregados)
             {
                 if (view == null || !view.IsValid() || !cerebros.Contains(prefab))
@@ -236,7 +235,7 @@ namespace Cartografo
             }
             // The remains may lie a little outside the type's radius. For example, Raio 20 gives a
             // search radius of 30 m.
-            float raio = tipo.Raio + 10f;
+            float raio = tipo.Raio + Catalogo.FolgaDosRestos;
             foreach ((ZNetView view, int prefab) in RestosCarregados)
             {
                 if (view != null && view.IsValid() && restos.Contains(prefab) && Utils.DistanceXZ(view.transform.position, onde) <= raio && Catalogo.Vivo(tipo, view.GetZDO()))

@@ -33,7 +33,7 @@ namespace Cartografo
         }
 
         // Os locais dos mercadores: Haldor, Hildir e a bruxa do pântano.
-        private static readonly string[] Mercadores = { "Vendor_BlackForest", "Hildir_camp", "BogWitch_Camp" };
+        private static readonly string[] Mercadores = { LocalDoHaldor, "Hildir_camp", "BogWitch_Camp" };
 
         [HarmonyPatch(typeof(Minimap), "UpdateLocationPins")]
         private static class EsconderMercadores
