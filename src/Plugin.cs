@@ -6,10 +6,7 @@ using Jotunn.Utils;
 
 namespace Cartografo
 {
-    /// <summary>
-    /// These literals must match Guid, Nome and Versao below.
-    /// </summary>
-    [BepInPlugin("evlalin.sharedmap", "Shared Map and Auto Discover", "1.4.0")]
+    [BepInPlugin(Guid, Nome, Versao)]
     [BepInDependency("com.jotunn.jotunn", BepInDependency.DependencyFlags.HardDependency)]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
     public class Plugin : BaseUnityPlugin
