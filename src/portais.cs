@@ -88,7 +88,7 @@ static class Portais
         refazer = false;
         if (Retratar())
         {
-            Enviar(0);
+            Enviar(ZRoutedRpc.Everybody);
         }
     }
 
@@ -99,7 +99,7 @@ static class Portais
         // Otherwise only the new player gets it.
         if (Retratar())
         {
-            Enviar(0);
+            Enviar(ZRoutedRpc.Everybody);
         }
         else
         {
@@ -185,22 +185,22 @@ static class Portais
 
     private static void Enviar(long destino)
     {
-        List<Portal> lista = new List<Portal>(retrato.Values);
+        List<Portal> portais = new List<Portal>(retrato.Values);
         int posicao = 0;
         // Sempre manda ao menos uma mensagem, mesmo sem nenhum portal.
         do
         {
             // 600 portals go as pieces of 250, 250 and 100. With no portals, one piece of 0 is
             // sent with both the start and end flags true, and that empties the client list.
-            int quantos = Mathf.Min(PortaisPorMensagem, lista.Count - posicao);
+            int quantos = Mathf.Min(PortaisPorMensagem, portais.Count - posicao);
             ZPackage pacote = new ZPackage();
             // The writes below must stay in the same order as the reads in RPC_Portais.
             pacote.Write(posicao == 0);
-            pacote.Write(posicao + quantos >= lista.Count);
+            pacote.Write(posicao + quantos >= portais.Count);
             pacote.Write(quantos);
             for (int i = posicao; i < posicao + quantos; i++)
             {
-                Portal portal = lista[i];
+                Portal portal = portais[i];
                 pacote.Write(portal.Id);
                 pacote.Write(portal.Prefab);
                 pacote.Write(portal.Pos);
@@ -212,7 +212,7 @@ static class Portais
             // single peer passed in.
             ZRoutedRpc.instance.InvokeRoutedRPC(destino, Rede.RpcPortais, pacote);
             posicao += quantos;
-        } while (posicao < lista.Count);
+        } while (posicao < portais.Count);
     }
 
     // ------------------------------------------------------------------ cliente
