@@ -318,7 +318,7 @@ namespace Cartografo
             ((RectTransform)gaveta.transform).SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, alturaDaGaveta);
             lista.sizeDelta = new Vector2(Largura, alturaDaGaveta);
 
-            dica.rectTransform.anchoredPosition = new Vector2(18f, -(Topo + visivel + EspacoDoRodape));
+            dica.rectTransform.anchoredPosition = new Vector2(MargemDaLinha, -(Topo + visivel + EspacoDoRodape));
 
             var area = Interface.Retangulo("Vista", lista, 0f, Topo, Largura, visivel);
             var fundoDaVista = area.gameObject.AddComponent<Image>();
@@ -726,10 +726,10 @@ namespace Cartografo
             quadro.Mapa.material = quadro.Material;
             quadro.Mapa.texture = mapa.m_mapImageSmall.texture;
 
-            var dobroDoIcone = Mathf.Floor(ladoDoMapa / 2f);
-            quadro.Pino = Interface.Imagem("Pino", rect, BordaDaMoldura + dobroDoIcone - LadoDoPino / 2f,
-                                           TopoDaMoldura + dobroDoIcone - LadoDoPino / 2f, LadoDoPino);
-            quadro.Rotulo = Interface.Texto(rect, "", BordaDaMoldura, TopoDaMoldura + dobroDoIcone + LadoDoPino / 2f + 1f,
+            var metadeDoMapa = Mathf.Floor(ladoDoMapa / 2f);
+            quadro.Pino = Interface.Imagem("Pino", rect, BordaDaMoldura + metadeDoMapa - LadoDoPino / 2f,
+                                           TopoDaMoldura + metadeDoMapa - LadoDoPino / 2f, LadoDoPino);
+            quadro.Rotulo = Interface.Texto(rect, "", BordaDaMoldura, TopoDaMoldura + metadeDoMapa + LadoDoPino / 2f + 1f,
                                             ladoDoMapa, RecuoDoTitulo, TamanhoDoRotulo, Color.white, true);
             quadro.Rotulo.alignment = TextAnchor.MiddleCenter;
             quadro.Rotulo.gameObject.AddComponent<Outline>().effectColor = CorDoContorno;
