@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using UnityEngine;
 
@@ -43,7 +44,6 @@ internal static class Servidor
     private const float IntervaloDaVarredura = 600f;
     private const float IntervaloDoMapa = 5f;
     private const int MaximoPorVarredura = 10;
-    private const float ToleranciaDoLocal = 2f;
 
     // As marcas (X e quem excluiu) ficam num arquivo à parte do .vcmap. O arquivo tem um cabeçalho
     // com o id do mundo, uma linha "X<TAB>ponto" por ponto com X, e uma linha "E<TAB>conta<TAB>ponto"
@@ -269,7 +269,7 @@ internal static class Servidor
         {
             ponto.ComX = com;
             marcasSujas = true;
-            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "VC_Crossed", Rede.Marca(id, com));
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rede.RpcXMudou, Rede.Marca(id, com));
         }
     }
 
@@ -332,7 +332,7 @@ internal static class Servidor
         {
             return Classe.Nenhuma;
         }
-        string local = LocalDaZona(ponto.Pos, out string prefab, out Vector3 onde) ? prefab : null;
+        string local = LocalDaZona(ponto.Pos, out string prefab, out _) ? prefab : null;
         return Catalogo.ClasseDe(tipo, local);
     }
 
@@ -356,7 +356,7 @@ internal static class Servidor
                 continue;
             }
             float distancia = Utils.DistanceXZ(ponto.Pos, onde);
-            if (distancia > ToleranciaDoLocal)
+            if (distancia > Catalogo.DistanciaDaMigracao)
             {
                 // O ponto está longe do local que a zona diz: fica como está.
                 Plugin.Log.LogWarning($"Migração: o ponto {ponto.Id} ({ponto.Tipo}) está a {distancia:0.0} m do {prefab}, longe demais; continua {ponto.Tipo}");
@@ -384,8 +384,8 @@ internal static class Servidor
         sujo = true;
         Dictionary<string, int> depois = ContarTiposDaMigracao();
         // No balanço só entram os tipos cuja contagem mudou.
-        IEnumerable<string> trocas = System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(antes, par => depois[par.Key] != par.Value), par => $"{par.Key} {par.Value} → {depois[par.Key]}");
-        Plugin.Log.LogInfo($"Mundo {mundo}: a migração de tipos da 1.3.0 trocou {trocados.Count} pontos " + $"({string.Join(", ", System.Linq.Enumerable.Select(contagem, par => $"{par.Key} {par.Value}"))}). " + $"Pontos por tipo: {string.Join(", ", trocas)}. " + $"Marcas que acompanharam: {marcasX} X e {migradosComMarcaDeExclusao} exclusões.");
+        IEnumerable<string> trocas = antes.Where(par => depois[par.Key] != par.Value).Select(par => $"{par.Key} {par.Value} → {depois[par.Key]}");
+        Plugin.Log.LogInfo($"Mundo {mundo}: a migração de tipos da 1.3.0 trocou {trocados.Count} pontos " + $"({string.Join(", ", contagem.Select(par => $"{par.Key} {par.Value}"))}). " + $"Pontos por tipo: {string.Join(", ", trocas)}. " + $"Marcas que acompanharam: {marcasX} X e {migradosComMarcaDeExclusao} exclusões.");
         AvisarVizinhos(trocados);
         // Quem entrou antes de os locais carregarem recebeu os pontos no tipo antigo; mandar de novo.
         if (olaAntesDaMigracao)
@@ -692,14 +692,14 @@ internal static class Servidor
         if (Time.time >= proximoMapa && (NovosExplorados.Count > 0 || FatiasNovas.Count > 0))
         {
             proximoMapa = Time.time + IntervaloDoMapa;
-            for (int i = 0; i < NovosExplorados.Count; i += 10000)
+            for (int i = 0; i < NovosExplorados.Count; i += Exploracao.IndicesPorMensagem)
             {
-                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "VC_ExploredAll", Rede.Indices(NovosExplorados, i));
+                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rede.RpcExplorado, Rede.Indices(NovosExplorados, i));
             }
             NovosExplorados.Clear();
             foreach (int indice in FatiasNovas)
             {
-                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "VC_MapSlice", Rede.Fatia(indice, false, 0, Exploracao.Recortar(explorado, indice)));
+                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rede.RpcFatia, Rede.Fatia(indice, false, 0, Exploracao.Recortar(explorado, indice)));
             }
             FatiasNovas.Clear();
         }
@@ -753,7 +753,7 @@ internal static class Servidor
             return;
         }
         List<int> comExploracao = new List<int>();
-        for (int indice = 0; indice < 16; indice++)
+        for (int indice = 0; indice < Exploracao.Fatias; indice++)
         {
             if (!Exploracao.FatiaVazia(explorado, indice))
             {
@@ -762,7 +762,7 @@ internal static class Servidor
         }
         foreach (int indice in comExploracao)
         {
-            ZRoutedRpc.instance.InvokeRoutedRPC(remetente, "VC_MapSlice", Rede.Fatia(indice, true, comExploracao.Count, Exploracao.Recortar(explorado, indice)));
+            ZRoutedRpc.instance.InvokeRoutedRPC(remetente, Rede.RpcFatia, Rede.Fatia(indice, true, comExploracao.Count, Exploracao.Recortar(explorado, indice)));
         }
     }
 
@@ -774,12 +774,12 @@ internal static class Servidor
         int inicio = 0;
         do
         {
-            int fim = Mathf.Min(1000, lista.Count - inicio);
+            int quantos = Mathf.Min(Rede.PontosPorMensagem, lista.Count - inicio);
             ZPackage p = new ZPackage();
             p.Write(inicio == 0);
-            p.Write(inicio + fim >= lista.Count);
-            p.Write(fim);
-            for (int i = inicio; i < inicio + fim; i++)
+            p.Write(inicio + quantos >= lista.Count);
+            p.Write(quantos);
+            for (int i = inicio; i < inicio + quantos; i++)
             {
                 p.Write(lista[i].Id);
                 p.Write(lista[i].Tipo);
@@ -789,8 +789,8 @@ internal static class Servidor
                 // A classe vem do mundo, não da conta: pelo tipo e pelo local da zona onde o ponto está.
                 p.Write((byte)ClasseDe(lista[i]));
             }
-            ZRoutedRpc.instance.InvokeRoutedRPC(destino, "VC_All", p);
-            inicio += fim;
+            ZRoutedRpc.instance.InvokeRoutedRPC(destino, Rede.RpcTudo, p);
+            inicio += quantos;
         } while (inicio < lista.Count);
     }
 
@@ -801,14 +801,14 @@ internal static class Servidor
             return;
         }
         int indice = pacote.ReadInt();
-        bool ultimo = pacote.ReadBool();
+        bool inicial = pacote.ReadBool();
         int total = pacote.ReadInt();
         byte[] trecho = pacote.ReadCompressedPackage().ReadByteArray();
-        if (indice < 0 || indice >= 16 || trecho.Length != 32768)
+        if (indice < 0 || indice >= Exploracao.Fatias || trecho.Length != Exploracao.BytesPorFatia)
         {
             return;
         }
-        int inicio = indice * 32768;
+        int inicio = indice * Exploracao.BytesPorFatia;
         for (int i = 0; i < trecho.Length; i++)
         {
             byte novo = (byte)(trecho[i] & ~explorado[inicio + i]);
@@ -851,7 +851,7 @@ internal static class Servidor
         enviar.Write(pos);
         enviar.Write(remetente);
         enviar.Write((byte)ClasseDe(ponto));
-        ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "VC_New", enviar);
+        ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rede.RpcNovo, enviar);
     }
 
     internal static void RPC_Acabou(long remetente, ZPackage pacote)
@@ -900,7 +900,7 @@ internal static class Servidor
         Plugin.Log.LogInfo($"Ponto {id} removido ({motivo}): {ponto.Tipo} em {ponto.Pos.x:0}, {ponto.Pos.z:0}");
         ZPackage p = new ZPackage();
         p.Write(id);
-        ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "VC_Removed", p);
+        ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rede.RpcSumiu, p);
     }
 
     private static HashSet<int> Hashes(Tipo tipo)
