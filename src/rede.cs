@@ -113,7 +113,7 @@ static class Rede
             return;
         }
         // Sixteen slices. The client always sends inicial as false and total as 0.
-        for (int fatia = 0; fatia < 16; fatia++)
+        for (int fatia = 0; fatia < Exploracao.Fatias; fatia++)
         {
             if (Exploracao.FatiaVazia(bits, fatia))
             {
@@ -160,7 +160,7 @@ static class Rede
     internal static void Explorei(List<int> indices)
     {
         // 25,000 indices go as messages of 10,000, 10,000 and 5,000. An empty list sends nothing.
-        for (int inicio = 0; inicio < indices.Count; inicio += 10000)
+        for (int inicio = 0; inicio < indices.Count; inicio += Exploracao.IndicesPorMensagem)
         {
             ZRoutedRpc.instance.InvokeRoutedRPC(Rede.RpcExplorei, Indices(indices, inicio));
         }
@@ -168,7 +168,7 @@ static class Rede
 
     internal static ZPackage Indices(List<int> indices, int inicio)
     {
-        int quantos = Mathf.Min(10000, indices.Count - inicio);
+        int quantos = Mathf.Min(Exploracao.IndicesPorMensagem, indices.Count - inicio);
         ZPackage dentro = new ZPackage();
         // The count goes inside the compressed package. LerIndices reads it back from there.
         dentro.Write(quantos);
@@ -187,7 +187,7 @@ static class Rede
         int quantos = dentro.ReadInt();
         // The clamp limits only the initial capacity taken from the wire count. The loop still
         // reads quantos values, and a negative count reads none.
-        var indices = new List<int>(Mathf.Clamp(quantos, 0, 10000));
+        var indices = new List<int>(Mathf.Clamp(quantos, 0, Exploracao.IndicesPorMensagem));
         for (int i = 0; i < quantos; i++)
         {
             indices.Add(dentro.ReadInt());
@@ -236,10 +236,10 @@ static class Rede
             int id = pacote.ReadInt();
             string tipo = pacote.ReadString();
             Vector3 posicao = pacote.ReadVector3();
-            bool usouX = pacote.ReadBool();
+            bool comX = pacote.ReadBool();
             bool excluido = pacote.ReadBool();
             Classe classe = LerClasse(pacote);
-            Marcadores.Adicionar(id, tipo, posicao, usouX, excluido, classe);
+            Marcadores.Adicionar(id, tipo, posicao, comX, excluido, classe);
         }
         if (fim)
         {
