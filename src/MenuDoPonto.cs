@@ -158,13 +158,13 @@ namespace Cartografo
             // label shows.
             int idDoPonto = ponto.Id;
             bool mostrarX = !ponto.ComX;
-            bool restituir = !ponto.Excluido;
+            bool excluir = !ponto.Excluido;
             Text[] linhas =
             {
                 Linha(0f, ponto.ComX ? "$vc_ui_uncross" : "$vc_ui_cross", () =>
                     Rede.MudarX(idDoPonto, mostrarX)),
                 Linha(AlturaDaLinha, ponto.Excluido ? "$vc_ui_restore" : "$vc_ui_hide", () =>
-                    { Marcadores.MudarExclusao(idDoPonto, restituir); Rede.MudarExclusao(idDoPonto, restituir); })
+                    { Marcadores.MudarExclusao(idDoPonto, excluir); Rede.MudarExclusao(idDoPonto, excluir); })
             };
             // Todas largas como a mais larga, para a caixa não ter linhas de larguras diferentes.
             float largura = LarguraMinima;
@@ -184,14 +184,14 @@ namespace Cartografo
             raiz.sizeDelta = new Vector2(largura, altura);
 
             RectTransformUtility.ScreenPointToLocalPointInRectangle(
-                quadro, ZInput.pointerPosition, null, out Vector2 aCoordenada);
+                quadro, ZInput.pointerPosition, null, out Vector2 cursor);
             Rect area = quadro.rect;
             // Offsets are measured from the frame's top-left corner and clamped so the box stays
             // inside. With a 1000×600 frame, a 212×60 box and the cursor 950 right and 580 down, x
             // becomes 788 and y becomes −540. A frame narrower than the box pins it at 0.
             raiz.anchoredPosition = new Vector2(
-                Mathf.Clamp(aCoordenada.x - area.xMin, 0f, Mathf.Max(0f, area.width - largura)),
-                Mathf.Clamp(aCoordenada.y - area.yMax, Mathf.Min(0f, altura - area.height), 0f));
+                Mathf.Clamp(cursor.x - area.xMin, 0f, Mathf.Max(0f, area.width - largura)),
+                Mathf.Clamp(cursor.y - area.yMax, Mathf.Min(0f, altura - area.height), 0f));
         }
 
         private static Text Linha(float y, string token, System.Action acao)
