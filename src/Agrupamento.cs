@@ -260,7 +260,6 @@ internal static class Agrupamento
         Restaurar();
         Itens.Clear();
         DoMod.Clear();
-		int ordem;
 		foreach (Marcadores.Ponto ponto in Marcadores.Pontos.Values)
         {
             if (ponto.Pino != null)
@@ -268,7 +267,7 @@ internal static class Agrupamento
         }
         // Portals count their Ordem up from this value, so in MenorOrdem ties they come after any
         // point whose Id is below it.
-        ordem = 1073741823;
+        int ordem = 1073741823;
         foreach ((Minimap.PinData pino, string nome, bool semPar) in PinosDePortal.Pinos())
         {
             if (pino != null) Itens.Add(new Item { Pino = pino, Tipo = Catalogo.Portal, Pos = pino.m_pos, Nome = nome, SemPar = semPar, Ordem = ordem++ });
